@@ -419,7 +419,7 @@ namespace nsyuuno
                         iCnt++;
                 }
 
-                if (iCnt == kw.Length)
+                if (iCnt == kw.Length && !ls1.StartsWith("eNd"))  // 最終行（データ年月）は一覧に出さない
                     LB1.Items.Add(ls1.Substring(0, 3) + "-" + ls1.Substring(3, ls1.Length - 7 - 3));
 
                 if (DirectS == 0)  // この条件以外はLoopが速すぎてUIスレッドが対応できない

@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Resources;
+using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace nsyuuno.Tests
@@ -25,6 +27,20 @@ namespace nsyuuno.Tests
             Assert.Contains("mainwindow.baml", keys);
             foreach (string png in new[] { "search", "download", "web", "help" })
                 Assert.Contains("assets/" + png + ".png", keys);
+        }
+
+        // 検索は各行を「7桁の郵便番号 住所」＋末尾7文字として切り出し、起動時は最終行からデータ年月を読む
+        [Fact]
+        public void PostalDataBesideExeHasTheRowsTheSearchSlices()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            Encoding sjis = Encoding.GetEncoding("Shift_JIS", EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
+            string[] rows = File.ReadAllLines(Path.Combine(AppDir, "nspostcode.csv"), sjis);
+
+            Assert.True(rows.Length > 1);
+            foreach (string row in rows[..^1])
+                Assert.Matches(@"^\d{7} \S{4,} {7}$", row);
+            Assert.Matches(@"^eNd\d{4}", rows[^1]);
         }
     }
 }
