@@ -474,9 +474,9 @@ namespace nsyuuno
             }
             else
             {
-                // With CK1 checked, two more characters are skipped from the start of the address.
+                // With CK1 checked, three characters are skipped from the start of the address.
                 // A following "県" is also dropped, and the code is put back in front.
-                w = LB1.SelectedItem.ToString().Substring(11);
+                w = LB1.SelectedItem.ToString().Substring(12);
                 if (w.Substring(0, 1) == "県")
                     w = w.Substring(1);
                 TX1.Text = w;
