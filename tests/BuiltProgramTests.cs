@@ -31,7 +31,7 @@ namespace nsyuuno.Tests
 
         // 検索は各行を「7桁の郵便番号 住所」＋末尾7文字として切り出し、起動時は最終行からデータ年月を読む
         [Fact]
-        public void PostalDataBesideExeHasTheRowsTheSearchSlices()
+        public void FilesBesideExeHoldPostalDataAndHelpPage()
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Encoding sjis = Encoding.GetEncoding("Shift_JIS", EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
@@ -41,6 +41,7 @@ namespace nsyuuno.Tests
             foreach (string row in rows[..^1])
                 Assert.Matches(@"^\d{7} \S{4,} {7}$", row);
             Assert.Matches(@"^eNd\d{4}", rows[^1]);
+            Assert.True(File.Exists(Path.Combine(AppDir, "nsyuuno.htm")));  // ヘルプボタンが開く
         }
     }
 }
