@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Resources;
 using System.Text;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace nsyuuno.Tests
