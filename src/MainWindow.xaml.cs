@@ -149,7 +149,9 @@ namespace nsyuuno
                 return;
             }
 
-            Microsoft.VisualBasic.Interaction.AppActivate(atl);
+            // 親ウィンドウが見つからない時は AppActivate が例外を出すので無視する
+            try { Microsoft.VisualBasic.Interaction.AppActivate(atl); }
+            catch (ArgumentException) { }
 
             // 起動時パラメータがある場合は住所も渡す
             if (GB1.Visibility == Visibility.Collapsed)
@@ -188,6 +190,7 @@ namespace nsyuuno
             cds.cbData = msg.Length + 1;
 
             SendMessage((IntPtr)hWnd, 0x004A, (IntPtr)0, ref cds);
+            Marshal.FreeHGlobal(cds.lpData);
         }
 
         [DllImport("User32.dll")]
@@ -254,6 +257,7 @@ namespace nsyuuno
                 // GetHbitmap creates a GDI handle that the WPF copy does not own, so it is
                 // released once the BitmapSource exists.
                 DeleteObject(hImage);
+                bmp.Dispose();
             }
         }
 
@@ -275,6 +279,7 @@ namespace nsyuuno
                 bt.Background = brush;
 
                 DeleteObject(hImage);
+                bmp.Dispose();
             }
         }
 
