@@ -320,9 +320,9 @@ namespace nsyuuno
 
         private void Menu_Help_Click(object sender, RoutedEventArgs e)
         {
-            string pdfFile = "nsyuuno.htm";
-            if (File.Exists(pdfFile))
-                Process.Start(pdfFile);
+            string helpFile = "nsyuuno.htm";
+            if (File.Exists(helpFile))
+                Process.Start(helpFile);
         }
 
         private void Menu_Download_Click(object sender, RoutedEventArgs e)
