@@ -184,12 +184,12 @@ namespace nsyuuno
                 return;
 
             COPYDATASTRUCT cds;
-            cds.dwData = (IntPtr)0;
+            cds.dwData = IntPtr.Zero;
             cds.lpData = Marshal.StringToHGlobalAnsi(msg);
             // The length counts the terminating null of the ANSI copy. 0x004A is WM_COPYDATA.
             cds.cbData = msg.Length + 1;
 
-            SendMessage((IntPtr)hWnd, 0x004A, (IntPtr)0, ref cds);
+            SendMessage((IntPtr)hWnd, 0x004A, IntPtr.Zero, ref cds);
             Marshal.FreeHGlobal(cds.lpData);
         }
 
