@@ -525,7 +525,6 @@ namespace nsyuuno
             if (!File.Exists(iniFileName))
                 return;
 
-            string w = "";
             try
             {
                 // The layout must match iniFile_Save. The first line is a header, followed by CK1,
@@ -533,7 +532,7 @@ namespace nsyuuno
                 // line leaves that box as it is.
                 using (StreamReader r = new StreamReader(iniFileName))
                 {
-                    w = r.ReadLine();  // skip
+                    r.ReadLine();  // skip
                     if (r.ReadLine() == "True")
                         CK1.IsChecked = true;
 
