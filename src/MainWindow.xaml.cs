@@ -34,7 +34,7 @@ namespace nsyuuno
             TX0.Text = "";
 
             // ユーザーフォルダ固定化対応
-            dataFolder = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\" + Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).Name;
+            dataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\" + Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).Name;
             if (!Directory.Exists(dataFolder))
                 Directory.CreateDirectory(dataFolder);
 
@@ -82,7 +82,7 @@ namespace nsyuuno
                 Environment.Exit(0);
             }
 
-            FileVersionInfo ver = System.Diagnostics.FileVersionInfo.GetVersionInfo(typeof(App).Assembly.Location);
+            FileVersionInfo ver = FileVersionInfo.GetVersionInfo(typeof(App).Assembly.Location);
             // The last row must carry the data date. For a last row of "eNd2301xx", removing "eNd"
             // leaves "2301xx", which is shown as "データ：2023/01". A file with no rows, or a last row
             // shorter than four characters after the removal, throws here.
@@ -251,7 +251,7 @@ namespace nsyuuno
 
                 IntPtr hImage = bmp.GetHbitmap();
                 ImageBrush brush = new ImageBrush();
-                brush.ImageSource = Imaging.CreateBitmapSourceFromHBitmap(hImage, IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                brush.ImageSource = Imaging.CreateBitmapSourceFromHBitmap(hImage, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                 bt.Background = brush;
 
                 // GetHbitmap creates a GDI handle that the WPF copy does not own, so it is
@@ -275,7 +275,7 @@ namespace nsyuuno
                 System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(st);
                 IntPtr hImage = bmp.GetHbitmap();
                 ImageBrush brush = new ImageBrush();
-                brush.ImageSource = Imaging.CreateBitmapSourceFromHBitmap(hImage, IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                brush.ImageSource = Imaging.CreateBitmapSourceFromHBitmap(hImage, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                 bt.Background = brush;
 
                 DeleteObject(hImage);
@@ -387,7 +387,7 @@ namespace nsyuuno
 
             if (TX1.Text.Length < 1)
             {
-                System.Windows.MessageBox.Show("キーワードを入力してください");
+                MessageBox.Show("キーワードを入力してください");
                 return;
             }
 
@@ -507,9 +507,9 @@ namespace nsyuuno
             }
 
             // 元アプリにて、貼り付けしやすくするためにクリップボードへ格納する
-            System.Windows.Clipboard.Clear();
-            System.Windows.Clipboard.SetText(w);
-            System.Media.SystemSounds.Beep.Play();
+            Clipboard.Clear();
+            Clipboard.SetText(w);
+            SystemSounds.Beep.Play();
 
             TX0.Text = w;
 
